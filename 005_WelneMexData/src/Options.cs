@@ -1,0 +1,9 @@
+namespace WelneMex.Data
+{
+	public enum Options
+	{
+		Always,
+		OnlyWithoutFoundEmail,
+		Never
+	}
+}
