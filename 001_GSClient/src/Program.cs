@@ -26,15 +26,15 @@ namespace GSClient
                     // critical. An unknown number falls to default and does nothing.
                     switch ((GSCommand)Convert.ToInt32(qArgs[0]))
                     {
-                        case GSCommand.WritePDF:
+                        case GSCommand.PS2PDF:
                             if (3 == qArgs.Length)
                                 Ghostscript.WritePDF(qArgs[1], qArgs[2]);
                             break;
-                        case GSCommand.SplitPdfToSinglePages:
+                        case GSCommand.SplittingPDF:
                             if (3 == qArgs.Length)
                                 Ghostscript.SplitOnePdfPageTo(qArgs[1], qArgs[2]);
                             break;
-                        case GSCommand.CombineToGroupsOfCaralejoPages:
+                        case GSCommand.CombiningPDF:
                             if (4 == qArgs.Length)
                                 HandleC2P(qArgs[1], qArgs[2], qArgs[3]);
                             break;

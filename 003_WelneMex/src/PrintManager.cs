@@ -181,7 +181,7 @@ namespace WelneMex
 		Process _currentGSProcess;
 		BackgroundWorker _CurrentBackWorkerToReportTo;
 		int _currentStepTotalNumberOfPagesToProcess = 1;
-		GSCommand _currentGsCommand = GSCommand.ToText;
+		GSCommand _currentGsCommand = GSCommand.None;
 
 		void OnGsClientOutputDataReceived(object sender, DataReceivedEventArgs e)
 		{
@@ -208,7 +208,7 @@ namespace WelneMex
 					Console.WriteLine("GSClient  - " + data);
 					switch (_currentGsCommand)
 					{
-						case GSCommand.ToPDFCombined:
+						case GSCommand.PS2PDF:
 							if (data.StartsWith("%%[Page:"))
 							{
 								int page = 0;
@@ -218,7 +218,7 @@ namespace WelneMex
 								}
 							}
 							break;
-						case GSCommand.ToPDFSinglePagePerFile:
+						case GSCommand.SplittingPDF:
 							if (data.StartsWith("Processing pages 1 through "))
 							{
 								// The total page count parsed here is the divisor for the split
@@ -335,7 +335,7 @@ namespace WelneMex
 				var combinedFile = pdfFolderName + "all-in-one.pdf";
 				// Falls back to in-process Ghostscript when the client exe is absent or exits with
 				// a non-zero code.
-				if (!UseGhostscriptClient(GSCommand.ToPDFCombined, new[] { e.Argument.ToString(), combinedFile }, backWorker))
+				if (!UseGhostscriptClient(GSCommand.PS2PDF, new[] { e.Argument.ToString(), combinedFile }, backWorker))
 				{
 					if (IsCancellationPending(e))
 					{
@@ -351,7 +351,7 @@ namespace WelneMex
 				}
 
 				ReportProgress(backWorker, "WelneMex", "Splitting PDF Pages...");
-				if (!UseGhostscriptClient(GSCommand.ToPDFSinglePagePerFile, new[] { combinedFile, pdfFolderName + "%d.pdf" }, backWorker))
+				if (!UseGhostscriptClient(GSCommand.SplittingPDF, new[] { combinedFile, pdfFolderName + "%d.pdf" }, backWorker))
 				{
 					if (IsCancellationPending(e))
 					{
@@ -708,7 +708,7 @@ namespace WelneMex
 						// Drops the trailing comma, so "1,3,7," becomes "1,3,7", the page list
 						// passed to the merge command.
 						pageNumbers = pageNumbers.Remove(pageNumbers.Length - 1, 1);
-						UseGhostscriptClient(GSCommand.ToPDFMerge, new[] { CurrentJob.PdfFolderName, pageNumbers, combinedPdfOut }, backWorker);
+						UseGhostscriptClient(GSCommand.CombiningPDF, new[] { CurrentJob.PdfFolderName, pageNumbers, combinedPdfOut }, backWorker);
 					}
 
 					if ((kvp.Key == NO_EMAIL_KEY) && (CurrentAppData.ShouldSavePagesWithNoEmail))

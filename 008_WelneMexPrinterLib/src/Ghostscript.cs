@@ -102,7 +102,8 @@ namespace WelneMex.PrinterLib
 			// The %printer% prefix makes the output go to the named Windows printer through the
 			// mswinpr2 device.
 			string outputFile = string.Format("-sOutputFile=%printer%{0}", printer);
-			return run(new string[] { "-dNOPAUSE",
+			return run(new string[] { "ps2pdf",
+									"-dNOPAUSE",
 									"-dBATCH",
 									"-dSAFER",
 									"-r300",

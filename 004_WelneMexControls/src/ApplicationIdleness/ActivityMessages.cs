@@ -1,0 +1,8 @@
+namespace WelneMex.Controls.ApplicationIdleness
+{
+    public enum ActivityMessages
+    {
+        AppActive,
+        AppIdle
+    }
+}
