@@ -64,11 +64,11 @@ namespace WelneMex
 		}
 
 		private void ReportProgress(BackgroundWorker backWorker, string title, string msg, int progress = -1,
-			MessageDest msgDest = MessageDest.Both, MessageType msgType = MessageType.Log)
+			MessageDest msgDest = MessageDest.Both, MessageType msgType = MessageType.Info)
 		{
 			_ui.ReportProgress(backWorker, title, msg, progress, msgDest, msgType);
 		}
-		private void PrintToLogger(BackgroundWorker backWorker, string msg, MessageType msgType = MessageType.Log)
+		private void PrintToLogger(BackgroundWorker backWorker, string msg, MessageType msgType = MessageType.Info)
 		{
 			_ui.PrintToLogger(backWorker, msg, msgType);
 		}
@@ -254,6 +254,8 @@ namespace WelneMex
 					// joined with the same separator token.
 					string cmd = (int)command + "skrnlwrtr"
 						+ string.Join("skrnlwrtr", args);
+					// Mono reads a backslash in the arguments as an escape: hand on this system's paths.
+					cmd = cmd.Replace('\\', Path.DirectorySeparatorChar);
 					var info = new ProcessStartInfo(gsClient, cmd);
 					info.UseShellExecute = false;
 					info.RedirectStandardInput = true;
@@ -319,10 +321,10 @@ namespace WelneMex
 
 			// Pages without an address are only collected when some later step will use them:
 			// prompting for an address, redirecting to a printer, or saving them to a folder.
-			bool shouldStore = ((CurrentAppData.DeliveryEmailAddressOption == Options.OnlyWithFoundEmail)
-				|| (CurrentAppData.PrinterRedirectionOption == Options.OnlyWithFoundEmail)
+			bool shouldStore = ((CurrentAppData.DeliveryEmailAddressOption == Options.OnlyWithoutFoundEmail)
+				|| (CurrentAppData.PrinterRedirectionOption == Options.OnlyWithoutFoundEmail)
 				|| (CurrentAppData.ShouldSavePagesWithNoEmail)
-				|| ((CurrentAppData.PrinterRedirectionOption == Options.DontPrompt) && CurrentAppData.RedirectNonEmailPages));
+				|| ((CurrentAppData.PrinterRedirectionOption == Options.Never) && CurrentAppData.RedirectNonEmailPages));
 
 			var backWorker = sender as BackgroundWorker;
 			var pdfFolderName = Utils.MakeUniqueDirectory();
@@ -492,7 +494,7 @@ namespace WelneMex
 			// Prompts for an address either always or only when pages without an address were
 			// collected. The job continues in OnPDFWorkerCompleted2 when the dialog closes.
 			if ((CurrentAppData.DeliveryEmailAddressOption == Options.Always)
-				|| ((CurrentAppData.DeliveryEmailAddressOption == Options.OnlyWithFoundEmail)
+				|| ((CurrentAppData.DeliveryEmailAddressOption == Options.OnlyWithoutFoundEmail)
 					&& _pagesStackByEmail.ContainsKey(NO_EMAIL_KEY)))
 			{
 				_ui.ShowTheApp();
@@ -524,7 +526,7 @@ namespace WelneMex
 			{
 				if (_emailInputDlg.IsTimedout || _emailInputDlg.IsSkipped)
 				{
-					PrintToLogger(null, "Email Delivery Prompt Timedout/Skipped", MessageType.Warning);
+					PrintToLogger(null, "Email Delivery Prompt Timedout/Skipped", MessageType.Warn);
 				}
 				else
 				{
@@ -586,7 +588,7 @@ namespace WelneMex
 			{
 				if (_emailTemplateDlg.IsTimedout || _emailTemplateDlg.IsSkipped)
 				{
-					PrintToLogger(null, "Template Selection Prompt Timedout/Skipped. Going for the default template to use.", MessageType.Warning);
+					PrintToLogger(null, "Template Selection Prompt Timedout/Skipped. Going for the default template to use.", MessageType.Warn);
 					CurrentMessageTemplate = CurrentAppData.GetDefaultTemplate();
 				}
 				else
@@ -653,7 +655,7 @@ namespace WelneMex
 
 				if ((combinedPdf == NO_EMAIL_KEY) || (combinedPdf == ALL_IN_ONE_KEY))
 				{
-					shouldQueueEmail = (CurrentAppData.DeliveryEmailAddressOption != Options.DontPrompt);
+					shouldQueueEmail = (CurrentAppData.DeliveryEmailAddressOption != Options.Never);
 					if (combinedPdf == NO_EMAIL_KEY)
 					{
 						combinedPdfOut = (string.IsNullOrEmpty(CurrentJob.PromptedEmailAddress)
@@ -718,7 +720,7 @@ namespace WelneMex
 							var name = (CurrentMessageTemplate != null) ? CurrentMessageTemplate.Name : CurrentJob.JobName;
 							var fileName = Utils.FindUniqueFileName(CurrentAppData.PathSavePagesWithNoEmail + "\\", name, "pdf");
 							File.Copy(getPdfFullPath, fileName);
-							PrintToLogger(backWorker, "Saved 'no email pdf pages' as file name " + fileName, MessageType.Log);
+							PrintToLogger(backWorker, "Saved 'no email pdf pages' as file name " + fileName, MessageType.Info);
 						}
 						catch (Exception ex)
 						{
@@ -994,7 +996,7 @@ namespace WelneMex
 			{
 				ReportProgress(null, "WelneMex", "Finished Queuing Emails!", 100, MessageDest.Both, MessageType.Success);
 
-				if ((CurrentAppData.PrinterRedirectionOption == Options.DontPrompt)
+				if ((CurrentAppData.PrinterRedirectionOption == Options.Never)
 					&& CurrentAppData.RedirectNonEmailPages
 					&& !string.IsNullOrEmpty(Settings.Default.LastRedirectedPrinter))
 				{
@@ -1011,13 +1013,13 @@ namespace WelneMex
 				}
 
 				if ((CurrentAppData.PrinterRedirectionOption == Options.Always)
-					|| ((CurrentAppData.PrinterRedirectionOption == Options.OnlyWithFoundEmail)
+					|| ((CurrentAppData.PrinterRedirectionOption == Options.OnlyWithoutFoundEmail)
 						&& _pagesStackByEmail.ContainsKey(NO_EMAIL_KEY)))
 				{
-					if ((CurrentAppData.PrinterRedirectionOption == Options.OnlyWithFoundEmail)
+					if ((CurrentAppData.PrinterRedirectionOption == Options.OnlyWithoutFoundEmail)
 						&& (!string.IsNullOrEmpty(CurrentJob.PromptedEmailAddress)))
 					{
-						PrintToLogger(null, "Skipping Printer Redirection as option is 'Only Without Found Email' and Email address prompted.", MessageType.Warning);
+						PrintToLogger(null, "Skipping Printer Redirection as option is 'Only Without Found Email' and Email address prompted.", MessageType.Warn);
 					}
 					else
 					{
@@ -1036,7 +1038,7 @@ namespace WelneMex
 						}
 						else
 						{
-							ReportProgress(null, "WelneMex", "There is no printer on your machine installed to send the PDF data to!", 100, MessageDest.Both, MessageType.Warning);
+							ReportProgress(null, "WelneMex", "There is no printer on your machine installed to send the PDF data to!", 100, MessageDest.Both, MessageType.Warn);
 						}
 					}
 				}
@@ -1061,7 +1063,7 @@ namespace WelneMex
 
 				if (_printerRedirectionDlg.IsTimedout || _printerRedirectionDlg.IsSkipped)
 				{
-					PrintToLogger(null, "Printer Redirection Prompt Timedout/Skipped", MessageType.Warning);
+					PrintToLogger(null, "Printer Redirection Prompt Timedout/Skipped", MessageType.Warn);
 				}
 				else
 				{
@@ -1110,7 +1112,7 @@ namespace WelneMex
 			_dlgRedirection.btnOk.Visible = false;
 			_dlgRedirection.Text = "Printer Redirection";
 			_dlgRedirection.Message = "Printing to " + printer;
-			_dlgRedirection.MsgIcon = _dlgRedirection.GetImageFromType(MessageType.Log);
+			_dlgRedirection.MsgIcon = _dlgRedirection.GetImageFromType(MessageType.Info);
 			_dlgRedirection.Shown += OnPrinterRedirectionFormShown;
 			_dlgRedirection.ShowDialog(_ui.GetWindow());
 			var result = _dlgRedirection.Message;
@@ -1133,7 +1135,7 @@ namespace WelneMex
 				// result.
 				e.Result = ("Error in PrintFileToPrinter");
 				var args = (List<string>)e.Argument;
-				e.Result = (PrinterAPI.PrintFileToPrinter(args[0], args[1]));
+				e.Result = (Ghostscript.PrintToPrinter(args[0], args[1]));
 			}
 			catch { }
 		}

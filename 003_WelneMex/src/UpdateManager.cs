@@ -171,7 +171,7 @@ namespace WelneMex
             else
             {
                 var days = (int)(ts.TotalHours / 24.0);
-                _ui.PrintToLogger(null, days.ToString() + " day(s) passed since last check. Checking to server failed.", MessageType.Warning);
+                _ui.PrintToLogger(null, days.ToString() + " day(s) passed since last check. Checking to server failed.", MessageType.Warn);
                 days = days <= 0 ? 1 : days;
                 AppFactoryInfoManager.Me.Data.LastFailedCheckCount++;
             }

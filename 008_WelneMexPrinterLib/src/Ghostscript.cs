@@ -49,6 +49,8 @@ namespace WelneMex.PrinterLib
 			// Empty means the run finished; only a failure to create the instance or a thrown
 			// exception fills this.
 			string result = string.Empty;
+			// Native Ghostscript takes this system's paths; the callers build them with backslashes.
+			argv = Array.ConvertAll(argv, arg => arg.Replace('\\', Path.DirectorySeparatorChar));
 			try
 			{
 				GSVersion version = new GSVersion();
