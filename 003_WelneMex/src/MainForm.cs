@@ -24,6 +24,7 @@ namespace WelneMex
         private readonly Label _lblStatus = new Label { Dock = DockStyle.Bottom, Height = 20 };
         private readonly ProgressBar _progress = new ProgressBar { Dock = DockStyle.Bottom, Visible = false };
         private readonly Button _btnCancel = new Button { Text = "Cancel", Dock = DockStyle.Bottom };
+        private readonly Button _btnSettings = new Button { Text = "Settings", Dock = DockStyle.Top };
         private readonly PrintManager _printManager;
         private readonly UpdateManager _updateManager;
         private bool _startJobOnLoad;
@@ -32,8 +33,9 @@ namespace WelneMex
         {
             Text = Utils.AppName + " " + Utils.AppVersion;
             ClientSize = new Size(640, 400);
-            Controls.AddRange(new Control[] { _lstMessages, _lblStatus, _progress, _btnCancel });
+            Controls.AddRange(new Control[] { _lstMessages, _lblStatus, _progress, _btnCancel, _btnSettings });
             _btnCancel.Click += (s, e) => { if (_printManager.CurrentJob != null) _printManager.CancelCurrentJob(); };
+            _btnSettings.Click += (s, e) => new SettingsForm().ShowDialog(this);
             Load += OnLoad;
 
             AppDataManager.Me.SetUserSettings(Settings.Default);
@@ -42,8 +44,6 @@ namespace WelneMex
             _updateManager = new UpdateManager(this);
             _printManager.InitEmailQueue();
         }
-
-        public PrintManager PrintManager => _printManager;
 
         private void OnLoad(object sender, EventArgs e)
         {

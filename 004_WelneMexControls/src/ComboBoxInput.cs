@@ -10,6 +10,7 @@ namespace WelneMex.Controls
         public ComboBoxInput()
         {
             Controls.Add(_comboBox);
+            ActiveControl = _comboBox;
             _btnOk.Click += (s, e) => Close();
         }
 

@@ -16,6 +16,7 @@ namespace WelneMex.Controls
         public TextInput()
         {
             Controls.Add(_textBox);
+            ActiveControl = _textBox;
             _btnOk.Click += OnOk;
         }
 
