@@ -14,20 +14,29 @@ namespace WelneMex.Tests
 {
     public class MainFormTests
     {
-        static MainFormTests()
+        internal const string UntaggedJob = "%!PS-Adobe-3.0\n%%Title: Letter\n%%EndComments\n/Helvetica findfont 14 scalefont setfont\n"
+            + "72 700 moveto (No address here) show\nshowpage\n%%EOF\n";
+
+        /// <summary>The update server is reached through a setting: here a port where nothing listens, unless a test names another.</summary>
+        internal static void UpdateServerAt(int port, bool checkDue)
         {
-            // The update server is reached through a setting: here a port where nothing listens.
-            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + SmtpServer.FreePort());
+            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + port);
+            AppFactoryInfoManager.Me.Data.LastCheckTime = checkDue ? DateTime.MinValue : DateTime.Now;
+            AppFactoryInfoManager.Me.Save();
+        }
+
+        internal static MainForm NewForm()
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            AppDataManager.ShouldExitApp = false;
+            var form = new MainForm();
+            form.Show();
+            return form;
         }
 
         /// <summary>Settings that send through the local server, with an hourly quota, as the settings window saves them.</summary>
-        static void Configure(int smtpPort, int perHour, Action<AppData> change)
+        internal static void Configure(int smtpPort, int perHour = 100)
         {
-            AppDataManager.ShouldExitApp = false;
-            AppFactoryInfoManager.Me.Data.LastCheckTime = DateTime.Now;
-            AppFactoryInfoManager.Me.Save();
-            foreach (var f in Directory.GetFiles(Utils.LocalAppDataDir, "*.ps").Concat(Directory.GetFiles(Utils.AppEmailQueueDir)))
-                File.Delete(f);
             var data = AppDataManager.Me.LoadData(AppDataManager.Me.LocalAppSettingsFile + ".new", true);
             data.UseSendGridApi = false;
             data.UseSSL = false;
@@ -38,21 +47,15 @@ namespace WelneMex.Tests
             data.PromptTimeout = 2;
             data.PathSavePagesWithNoEmail = ConsoleProgramsTests.NewDir();
             data.ManageSMTPSettings("127.0.0.1", perHour);
-            change?.Invoke(data);
             AppDataManager.Me.Load(data);
             AppDataManager.Me.Save();
         }
 
-        internal static MainForm StartWithJob(string job, int smtpPort, int perHour = 100, Action<AppData> change = null)
+        /// <summary>As PSGenerator does: the job lands in the local data folder and WelneMex is told -genps.</summary>
+        internal static void Print(MainForm form, string job)
         {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            var form = new MainForm();
-            Configure(smtpPort, perHour, change);
-            if (job != null)
-                File.WriteAllText(Utils.LocalAppDataDir + "NEW_0.ps", job);
-            form.HandleArguments(new[] { "WelneMex.exe", Utils.TaskArg }, true);
-            form.Show();
-            return form;
+            File.WriteAllText(Utils.LocalAppDataDir + "NEW_0.ps", job);
+            form.HandleArguments(new[] { "WelneMex.exe", Utils.TaskArg }, false);
         }
 
         internal static bool WaitFor(Func<bool> done, int seconds = 60)
@@ -66,7 +69,25 @@ namespace WelneMex.Tests
             return done();
         }
 
+        /// <summary>Acts on a dialog from inside its own modal loop.</summary>
+        internal static void WhenOpen<T>(Action<T> act) where T : Form
+        {
+            var timer = new System.Windows.Forms.Timer { Interval = 200 };
+            timer.Tick += (s, e) =>
+            {
+                var dialog = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
+                if (dialog != null)
+                {
+                    timer.Stop();
+                    act(dialog);
+                }
+            };
+            timer.Start();
+        }
+
         internal static string[] Messages(MainForm form) => form.Controls.OfType<ListBox>().Single().Items.Cast<string>().ToArray();
+
+        internal static string Log => string.Join("\n", FileStorageLogHandler.HandlerInLoger.Messages);
 
         internal static void Stop(MainForm form)
         {
@@ -80,7 +101,10 @@ namespace WelneMex.Tests
         {
             using (var smtp = new SmtpServer())
             {
-                var form = StartWithJob(ConsoleProgramsTests.TwoPageJob, smtp.Port);
+                UpdateServerAt(SmtpServer.FreePort(), false);
+                var form = NewForm();
+                Configure(smtp.Port);
+                Print(form, ConsoleProgramsTests.TwoPageJob);
                 Assert.True(WaitFor(() => smtp.Mails.Length == 3), string.Join("\n", Messages(form)));
                 Assert.Contains(Messages(form), m => m.Contains("Searching Page 2 of 2"));
                 Stop(form);
@@ -91,6 +115,72 @@ namespace WelneMex.Tests
                     Assert.Contains("Reply-To: office@example.com", mail);
                     Assert.Contains(to + ".pdf", mail);
                 }
+                Assert.Empty(Directory.GetFiles(Utils.LocalAppDataDir, "*.ps"));
+            }
+        }
+
+        [Fact]
+        public void QueueWaitsForTheQuotaIsSavedAtExitAndSentAfterTheNextStart()
+        {
+            using (var smtp = new SmtpServer())
+            {
+                UpdateServerAt(SmtpServer.FreePort(), false);
+                var form = NewForm();
+                Configure(smtp.Port, 0);
+                Print(form, ConsoleProgramsTests.TwoPageJob);
+                Assert.True(WaitFor(() => Log.Contains("Email-sending-quota/hour = 0 which is filled up")), Log);
+                Stop(form);
+                Assert.Empty(smtp.Mails);
+                Assert.Contains("c@example.com", File.ReadAllText(Utils.AppEmailQueueDir + "email-queue.json"));
+
+                form = NewForm();
+                Configure(smtp.Port, 100);
+                Assert.True(WaitFor(() => smtp.Mails.Length == 3), Log);
+                Stop(form);
+                Assert.Equal("[]", File.ReadAllText(Utils.AppEmailQueueDir + "email-queue.json"));
+            }
+        }
+
+        [Fact]
+        public void AddressPromptRefusesAWrongAddressThenTimesOutAndTheJobGoesOn()
+        {
+            using (var smtp = new SmtpServer())
+            {
+                UpdateServerAt(SmtpServer.FreePort(), false);
+                var form = NewForm();
+                Configure(smtp.Port);
+                string refusal = null;
+                WhenOpen<TextInput>(prompt =>
+                {
+                    prompt.Controls.OfType<TextBox>().Single().Text = "not-an-address";
+                    ((Button)prompt.AcceptButton).PerformClick();
+                    refusal = prompt.Visible ? prompt.Controls.OfType<Label>().Single().Text : "closed";
+                });
+                Print(form, UntaggedJob);
+                var saved = AppDataManager.Me.Data.PathSavePagesWithNoEmail;
+                Assert.True(WaitFor(() => Directory.GetFiles(saved, "*.pdf").Length == 1), Log);
+                Assert.Equal("'not-an-address' is not valid. Try again:", refusal);
+                Assert.Contains("Email Delivery Prompt Timedout/Skipped", Log);
+                Stop(form);
+                Assert.Empty(smtp.Mails);
+            }
+        }
+
+        [Fact]
+        public void CancelStopsTheRunningJob()
+        {
+            using (var smtp = new SmtpServer())
+            {
+                UpdateServerAt(SmtpServer.FreePort(), false);
+                var form = NewForm();
+                Configure(smtp.Port);
+                Print(form, ConsoleProgramsTests.TwoPageJob);
+                Assert.True(WaitFor(() => Messages(form).Any(m => m.Contains("Printing PS to PDF"))));
+                form.Controls.OfType<Button>().Single(b => b.Text == "Cancel").PerformClick();
+                Assert.True(WaitFor(() => Log.Contains("Print Job 'Invoice_42' Cancelled!")), Log);
+                WaitFor(() => false, 3);
+                Stop(form);
+                Assert.Empty(smtp.Mails);
                 Assert.Empty(Directory.GetFiles(Utils.LocalAppDataDir, "*.ps"));
             }
         }
