@@ -40,6 +40,8 @@ namespace WelneMex
 
             AppDataManager.Me.SetUserSettings(Settings.Default);
             Logger.Me.AddHandler(new FileStorageLogHandler());
+            // The handler keeps the log from here on, so the logger need not cache it.
+            Logger.Me.MarkInitDone();
             _printManager = new PrintManager(this);
             _updateManager = new UpdateManager(this);
             _printManager.InitEmailQueue();
