@@ -110,7 +110,8 @@ namespace WelneMex
 
       }
       catch { }
-      // The count is read outside the lock, so two threads can both reach fifty and each save.
+      // The count is read outside the lock, so two threads can both reach fifty and each save;
+      // the save holds the lock, so the second one writes only what came after the first.
       if (_tmpMessages.Count >= 50)
       {
         SaveLogsToFile();
@@ -132,17 +133,20 @@ namespace WelneMex
 
     public void FlushLogsToFile(string file, bool clearStorge)
     {
-      try
+      // The buffer is written and cleared under the lock, so no message added meanwhile is lost.
+      lock (_sync)
       {
-        // The buffer is read without the lock while other threads may add messages.
-        if (_tmpMessages.Count > 0)
+        try
         {
-          File.WriteAllLines(file, _tmpMessages.ToArray());
+          if (_tmpMessages.Count > 0)
+          {
+            File.WriteAllLines(file, _tmpMessages.ToArray());
+          }
         }
+        catch { }
+        if (clearStorge)
+          ClearBuffer();
       }
-      catch { }
-      if (clearStorge)
-        ClearBuffer();
     }
 
     public void SaveLogsToFile()
@@ -183,6 +187,7 @@ namespace WelneMex
 
     public void Dispose()
     {
+      _timerLogClear?.Dispose();
       SaveLogsToFile();
     }
   }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using WelneMex.Data;
 
 namespace WelneMex
 {
@@ -21,5 +22,6 @@ namespace WelneMex
     public string PromptedEmailAddress { get; set; }
 
     public string NoEmailCombinedPdfPage { get; set; }
+    public EMailMessageTemplate MessageTemplate { get; set; }
   }
 }

@@ -140,7 +140,9 @@ namespace WelneMex
 			catch { }
 
 			// The PDF folder is only removed here when nothing was queued. Otherwise the queue
-			// worker removes it after sending.
+			// worker removes it after sending. IsDone is set first, so a worker that empties the
+			// job after this check finds it done and removes the folder itself.
+			CurrentJob.IsDone = true;
 			if (CurrentJob.Items.Count == 0)
 			{
 				CleanPDFFolder(CurrentJob.PdfFolderName);
@@ -148,7 +150,6 @@ namespace WelneMex
 
 			_backWorker = null;
 			IsJobCancelClicked = false;
-			CurrentJob.IsDone = true;
 			CurrentJob = null;
 		}
 
@@ -270,13 +271,17 @@ namespace WelneMex
 
 					process.OutputDataReceived += OnGsClientOutputDataReceived;
 					process.BeginOutputReadLine();
+					// The error stream is read as well, so a client that fills it does not block.
+					process.BeginErrorReadLine();
 
 					process.WaitForExit();
 					process.OutputDataReceived -= OnGsClientOutputDataReceived;
 
 					_currentGSProcess = null;
 
-					return (process.ExitCode == 0);
+					var exitCode = process.ExitCode;
+					process.Dispose();
+					return (exitCode == 0);
 				}
 			}
 			catch { }
@@ -485,6 +490,12 @@ namespace WelneMex
 				_ui.CleanForNextPrint();
 				return;
 			}
+			if (e.Error != null)
+			{
+				ReportProgress(null, "WelneMex", "PDF Creation and Scanning for Email ID Failed! " + e.Error.Message, 100, MessageDest.Both, MessageType.Error);
+				_ui.CleanForNextPrint();
+				return;
+			}
 			_ui.ShowProgress(false);
 
 			ReportProgress(null, "WelneMex", "PDF Creation and Scanning for Email ID Completed!", 100, MessageDest.Both, MessageType.Success);
@@ -596,8 +607,13 @@ namespace WelneMex
 					Settings.Default.LastSelectedTemplate = _emailTemplateDlg.SelectedIndex;
 					CurrentMessageTemplate = CurrentAppData.MessageTemplates[_emailTemplateDlg.SelectedItem.ToString()];
 				}
+				// Cleared as the address prompt is, so a later job that needs no prompt keeps its
+				// own template.
+				_emailTemplateDlg.FormDead -= OnPDFWorkerCompleted3;
+				_emailTemplateDlg = null;
 			}
 
+			CurrentJob.MessageTemplate = CurrentMessageTemplate;
 			ReportProgress(null, "WelneMex", 
 				"Going to combine pdf pages and to send emails with email-template " + (CurrentMessageTemplate == null ? "" : CurrentMessageTemplate.Name), 0);
 
@@ -710,7 +726,15 @@ namespace WelneMex
 						// Drops the trailing comma, so "1,3,7," becomes "1,3,7", the page list
 						// passed to the merge command.
 						pageNumbers = pageNumbers.Remove(pageNumbers.Length - 1, 1);
-						UseGhostscriptClient(GSCommand.CombiningPDF, new[] { CurrentJob.PdfFolderName, pageNumbers, combinedPdfOut }, backWorker);
+						if (!UseGhostscriptClient(GSCommand.CombiningPDF, new[] { CurrentJob.PdfFolderName, pageNumbers, combinedPdfOut }, backWorker))
+						{
+							if (IsCancellationPending(e))
+							{
+								return;
+							}
+
+							Ghostscript.CombinePdfPagesToOne(pageFiles, getPdfFullPath);
+						}
 					}
 
 					if ((kvp.Key == NO_EMAIL_KEY) && (CurrentAppData.ShouldSavePagesWithNoEmail))
@@ -770,9 +794,9 @@ namespace WelneMex
 						{
 							_jobQueue.Enqueue(queue.Dequeue());
 						}
-						// Restored jobs are sent with the shared CurrentMessageTemplate. It is
-						// picked as the template at LastSelectedTemplate in the order the
-						// dictionary enumerates its values.
+						// Restored jobs that carry no template are sent with the shared
+						// CurrentMessageTemplate. It is picked as the template at
+						// LastSelectedTemplate in the order the dictionary enumerates its values.
 						if((null == CurrentMessageTemplate) && (_jobQueue.Count > 0))
                         {
 							if(AppDataManager.Me.Data.MessageTemplates.Count > Settings.Default.LastSelectedTemplate)
@@ -800,7 +824,11 @@ namespace WelneMex
 			try
 			{
 				var file = Utils.AppEmailQueueDir + "email-queue.json";
-				var content = JsonConvert.SerializeObject(_jobQueue);
+				string content;
+				lock (_syncEmail)
+				{
+					content = JsonConvert.SerializeObject(_jobQueue);
+				}
 				System.IO.File.WriteAllText(file, content);
 			}
 			catch { }
@@ -885,7 +913,7 @@ namespace WelneMex
 								PrintToLogger(_workerEmailQueue,
 									string.Format("Sending email to \"{0}\"...", item.Email));
 
-								SendEmail(item.Email, item.File);
+								SendEmail(item.Email, item.File, printJob.MessageTemplate ?? CurrentMessageTemplate);
 								// The item is removed after SendEmail whether or not the send
 								// succeeded, because SendEmail returns no result.
 								printJob.Items.Remove(item);
@@ -944,7 +972,7 @@ namespace WelneMex
 
 		#region Email Sending
 
-		void SendEmail(string email, string fileNameToEmail)
+		void SendEmail(string email, string fileNameToEmail, EMailMessageTemplate template)
 		{
 			bool success = false;
 			int tries = 0;
@@ -953,9 +981,9 @@ namespace WelneMex
 			// attempts.
 			while (!success && tries <= maxTries)
 			{
-				if (CurrentMessageTemplate != null)
+				if (template != null)
 				{
-					var msg = SMTPMailSender.SendMailTo(email, fileNameToEmail, CurrentMessageTemplate);
+					var msg = SMTPMailSender.SendMailTo(email, fileNameToEmail, template);
 					success = string.IsNullOrEmpty(msg);
 					if (success)
 					{

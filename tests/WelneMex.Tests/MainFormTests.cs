@@ -17,6 +17,14 @@ namespace WelneMex.Tests
         internal const string UntaggedJob = "%!PS-Adobe-3.0\n%%Title: Letter\n%%EndComments\n/Helvetica findfont 14 scalefont setfont\n"
             + "72 700 moveto (No address here) show\nshowpage\n%%EOF\n";
 
+        const string LetterJob = "%!PS-Adobe-3.0\n%%Title: Letter\n%%EndComments\n/Helvetica findfont 14 scalefont setfont\n"
+            + "72 700 moveto ({tcswelnemex d@example.com}) show\nshowpage\n%%EOF\n";
+
+        /// <summary>A job that writes far more to Ghostscript's error stream than a pipe holds.</summary>
+        const string NoisyJob = "%!PS-Adobe-3.0\n%%Title: Noisy\n%%EndComments\n/err (%stderr) (w) file def\n"
+            + "3000 { err (warning: a line that the job writes to the error stream ..........\\n) writestring } repeat\n"
+            + "/Helvetica findfont 14 scalefont setfont\n72 700 moveto ({tcswelnemex e@example.com}) show\nshowpage\n%%EOF\n";
+
         /// <summary>The update server is reached through a setting: here a port where nothing listens, unless a test names another.</summary>
         internal static void UpdateServerAt(int port, bool checkDue)
         {
@@ -138,6 +146,72 @@ namespace WelneMex.Tests
                 Assert.True(WaitFor(() => smtp.Mails.Length == 3), Log);
                 Stop(form);
                 Assert.Equal("[]", File.ReadAllText(Utils.AppEmailQueueDir + "email-queue.json"));
+            }
+        }
+
+        [Fact]
+        public void EachJobKeepsItsOwnTemplateWhileItsMailsWait()
+        {
+            using (var smtp = new SmtpServer())
+            {
+                UpdateServerAt(SmtpServer.FreePort(), false);
+                var form = NewForm();
+                Configure(smtp.Port, 0);
+                foreach (var name in new[] { "Invoice", "Memo" })
+                    AppDataManager.Me.Data.MessageTemplates[name] = new EMailMessageTemplate { Name = name, Subject = name + " subject", Body = "" };
+                WhenOpen<ComboBoxInput>(prompt =>
+                {
+                    prompt.SelectedIndex = prompt.Items.IndexOf("Memo");
+                    ((Button)prompt.AcceptButton).PerformClick();
+                });
+                Print(form, LetterJob);
+                Assert.True(WaitFor(() => !File.Exists(Utils.LocalAppDataDir + "NEW_0.ps")), Log);
+                Print(form, ConsoleProgramsTests.TwoPageJob);
+                Assert.True(WaitFor(() => Messages(form).Count(m => m.Contains("Finished Queuing Emails!")) == 2), Log);
+                AppDataManager.Me.Data.CurrentSMTPEmailServiceOption.NumberOfEmailsToSendPerHour = 100;
+                Assert.True(WaitFor(() => smtp.Mails.Length == 4), Log);
+                Stop(form);
+                Assert.Contains("Subject: Memo subject", smtp.Mails.Single(m => m.Contains("To: d@example.com")));
+                Assert.All(smtp.Mails.Where(m => !m.Contains("To: d@example.com")), m => Assert.Contains("Subject: Invoice subject", m));
+            }
+        }
+
+        [Fact]
+        public void AJobThatFillsTheErrorStreamIsStillMailed()
+        {
+            using (var smtp = new SmtpServer())
+            {
+                UpdateServerAt(SmtpServer.FreePort(), false);
+                var form = NewForm();
+                Configure(smtp.Port);
+                Print(form, NoisyJob);
+                Assert.True(WaitFor(() => smtp.Mails.Length == 1), string.Join("\n", Messages(form)));
+                Stop(form);
+                Assert.Contains("To: e@example.com", smtp.Mails[0]);
+            }
+        }
+
+        [Fact]
+        public void PagesAreMergedHereWhenTheHelperIsMissing()
+        {
+            var helper = Utils.AppDir + "gsclient.exe";
+            File.Move(helper, helper + ".away");
+            try
+            {
+                using (var smtp = new SmtpServer())
+                {
+                    UpdateServerAt(SmtpServer.FreePort(), false);
+                    var form = NewForm();
+                    Configure(smtp.Port);
+                    Print(form, ConsoleProgramsTests.TwoPageJob);
+                    Assert.True(WaitFor(() => smtp.Mails.Length == 3), Log);
+                    Stop(form);
+                    Assert.Contains(smtp.Mails, m => m.Contains("b@example.com.pdf"));
+                }
+            }
+            finally
+            {
+                File.Move(helper + ".away", helper);
             }
         }
 
