@@ -164,7 +164,7 @@ namespace WelneMex.Data
                 EmailServerData.EmailServiceOptions.Add(serverName, new EmailServiceOption { NumberOfEmailsSentLastHour = 0, EmailSendingTimeMark = DateTime.Now.AddHours(-2) });
                 isDirty = true;
             }
-            if (EmailServerData.EmailServiceOptions.ContainsKey(serverName))
+            if (serverName != null && EmailServerData.EmailServiceOptions.ContainsKey(serverName))
             {
                 if (EmailServerData.EmailServiceOptions[serverName].NumberOfEmailsToSendPerHour != numberOfEmailsToSendPerHour)
                 {
@@ -181,7 +181,7 @@ namespace WelneMex.Data
                 EmailServiceOption option = null;
                 // With the relay service the entry is keyed by its fixed host name, otherwise by
                 // SmtpHost. Null when no entry exists.
-                EmailServerData.EmailServiceOptions.TryGetValue(UseSendGridApi ? "smtp.sendgrid.net" : SmtpHost, out option);
+                EmailServerData.EmailServiceOptions.TryGetValue(UseSendGridApi ? "smtp.sendgrid.net" : SmtpHost ?? "", out option);
                 return option;
             }
         }

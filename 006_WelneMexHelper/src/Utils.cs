@@ -373,6 +373,11 @@ namespace WelneMex.Helper
                     {
                         return uniqueDir;
                     }
+                    // A folder that could not be made ends the search, or it would go on forever.
+                    if (!Directory.Exists(uniqueDir))
+                    {
+                        break;
+                    }
                     iter++;
                 } while (true);
             }
@@ -428,7 +433,7 @@ namespace WelneMex.Helper
                 p.Arguments = args;
                 p.FileName = path;
                 p.WindowStyle = makeVisible ? ProcessWindowStyle.Normal : ProcessWindowStyle.Hidden;
-                Process proc = new Process();
+                using Process proc = new Process();
                 proc.StartInfo = p;
 
                 proc.Start();
@@ -614,9 +619,8 @@ namespace WelneMex.Helper
 
                 long pathLength = (totalStructLength + fileInfoStartsAt) - fileStream.Position - 2 ; // read
                                                                                                      // the base pathname. I don't need the 2 terminating nulls.
-                char[] linkTarget = fileReader.ReadChars((int)pathLength); // should be unicode safe
-
-                return new string(linkTarget);
+                // The base path is stored in the system code page, one byte a character.
+                return Encoding.Default.GetString(fileReader.ReadBytes((int)pathLength));
             }
         }
 

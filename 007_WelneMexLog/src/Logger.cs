@@ -13,7 +13,7 @@ namespace WelneMex.Log
         /// <summary>
         /// Our static instance of the logger
         /// </summary>
-        static Logger _logger;
+        static Logger _logger = new Logger();
 
         /// <summary>
         /// Tracking whether we have initialized
@@ -27,8 +27,8 @@ namespace WelneMex.Log
         {
             get
             {
-                // The check and the create are not locked, so two threads can each create an
-                // instance.
+                // The instance is made with the class, so two threads that come first at the
+                // same moment share it.
                 if (_logger == null)
                 {
                     _logger = new Logger();
@@ -205,7 +205,12 @@ namespace WelneMex.Log
                 {
                     foreach (var handler in _logHandlers)
                     {
-                        handler.HandleMessage(type, strMessage);
+                        // A handler that throws does not keep the message from the others.
+                        try
+                        {
+                            handler.HandleMessage(type, strMessage);
+                        }
+                        catch { }
                     }
                 }
                 catch { }

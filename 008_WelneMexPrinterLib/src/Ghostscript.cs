@@ -46,8 +46,8 @@ namespace WelneMex.PrinterLib
 
 		public static string run(string[] argv)
 		{
-			// Empty means the run finished; only a failure to create the instance or a thrown
-			// exception fills this.
+			// Empty means the run finished; a failure to create the instance, an error code from
+			// the run or a thrown exception fills this.
 			string result = string.Empty;
 			// Native Ghostscript takes this system's paths; the callers build them with backslashes.
 			argv = Array.ConvertAll(argv, arg => arg.Replace('\\', Path.DirectorySeparatorChar));
@@ -68,6 +68,11 @@ namespace WelneMex.PrinterLib
 				// whole, so its first entry takes the program-name slot and is not read as an
 				// option.
 				code = gsapi_init_with_args(minst, argv.Length, argv);
+				// A negative code is an error, except gs_error_Quit (-101), which a quit gives.
+				if (code < 0 && code != -101)
+				{
+					result = "Error in gs method gsapi_init_with_args. Error code " + code;
+				}
 				// Exit must come before delete, and both run even when init returned an error, so
 				// the instance is always released once created.
 				gsapi_exit(minst);
@@ -153,7 +158,7 @@ namespace WelneMex.PrinterLib
             string result = "";
             try
             {
-                StreamReader sr = new StreamReader(File.OpenRead(psFile));
+                using StreamReader sr = new StreamReader(File.OpenRead(psFile));
                 var keyToken = "%%Title: ";
                 // The first line is skipped, so the title is expected on the second line of the
                 // header.

@@ -62,7 +62,7 @@ namespace PSGenerator {
                     byte[] bytes = new byte[16384];
                     int n = 0;
                     // FileMode.Create replaces any existing file of that name.
-                    FileStream outputPsFile = File.Open(lad + newPsFile, FileMode.Create);
+                    using FileStream outputPsFile = File.Open(lad + newPsFile, FileMode.Create);
                     Stream stdin = Console.OpenStandardInput();
 
                     // Read returns 0 only at end of input, so this copies the whole print job in

@@ -106,5 +106,12 @@ namespace WelneMex.Tests
             Assert.Equal("", Ghostscript.WritePDF(dir + "/job.ps", dir + "/all.pdf"));
             Assert.Contains("{tcswelnemex b@example.com; c@example.com}", Utils.GetTextFromPdf(dir + "/all.pdf"));
         }
+
+        [Fact]
+        public void GhostscriptReportsARunThatFailed()
+        {
+            var dir = NewDir();
+            Assert.Equal("Error in gs method gsapi_init_with_args. Error code -100", Ghostscript.WritePDF(dir + "/missing.ps", dir + "/all.pdf"));
+        }
     }
 }

@@ -1,8 +1,12 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Runtime.Serialization.Formatters.Binary;
+using System.Threading.Tasks;
 using WelneMex.Data;
 using WelneMex.Helper;
+using WelneMex.Log;
 using Xunit;
 
 namespace WelneMex.Tests
@@ -76,6 +80,36 @@ namespace WelneMex.Tests
         {
             using (var s = File.Create(file))
                 new BinaryFormatter().Serialize(s, data);
+        }
+
+        [Fact]
+        public void AServerWithoutANameHasNoQuotaEntry()
+        {
+            var data = new AppData { UseSendGridApi = false, EmailServerData = new EmailServerSetup { EmailServiceOptions = new Dictionary<string, EmailServiceOption>() } };
+            Assert.False(data.ManageSMTPSettings(null, 10));
+            Assert.Null(data.CurrentSMTPEmailServiceOption);
+        }
+
+        [Fact]
+        public void FolderSearchEndsWhenTheDataFolderCannotBeMade()
+        {
+            var blocker = Path.Combine(ConsoleProgramsTests.NewDir(), "file");
+            File.WriteAllText(blocker, "");
+            // Emptied, the log handlers that the window tests left behind save nothing into the missing folder here.
+            foreach (var handler in Logger.Me.MsgHandlers.OfType<FileStorageLogHandler>())
+                handler.ClearBuffer();
+            var dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", blocker + "/share");
+            try
+            {
+                var search = Task.Run(() => Utils.MakeUniqueDirectory());
+                Assert.True(search.Wait(10000));
+                Assert.Equal("", search.Result);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
+            }
         }
 
         [Fact]
