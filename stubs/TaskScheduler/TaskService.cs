@@ -1,6 +1,6 @@
 // Plain stand-in for the Windows Task Scheduler (a host these machines lack; the real
 // TaskScheduler package reaches it only over COM). It has only the members that
-// 002_TaskScheduler calls, and keeps each registered task as a text file in the folder
+// TaskScheduler calls, and keeps each registered task as a text file in the folder
 // Tasks beside this assembly, so that registering and removing a task can be seen.
 using System;
 using System.Collections.Generic;
