@@ -36,7 +36,7 @@ namespace GSClient
                             break;
                         case GSCommand.CombiningPDF:
                             if (4 == qArgs.Length)
-                                HandleC2P(qArgs[1], qArgs[2], qArgs[3]);
+                                HandleCombiningPDF(qArgs[1], qArgs[2], qArgs[3]);
                             break;
                         default:
                             break;
@@ -50,7 +50,7 @@ namespace GSClient
             }
         }
 
-        private static void HandleC2P(string pdfBasePath, string compactPages, string outputPdfName)
+        private static void HandleCombiningPDF(string pdfBasePath, string compactPages, string outputPdfName)
         {
             List<string> pPdfFilesToCombine = new List<string>();
             // Each comma-separated entry is appended to the base path with ".pdf", so "3,5" and

@@ -22,7 +22,7 @@ namespace WelneMex
     /// Returns the first handler of this type registered with the logger, or null when none is
     /// registered.
     /// </summary>
-    public static FileStorageLogHandler HandlerInLoger
+    public static FileStorageLogHandler HandlerInLogger
     {
       get
       {
@@ -131,7 +131,7 @@ namespace WelneMex
       catch { }
     }
 
-    public void FlushLogsToFile(string file, bool clearStorge)
+    public void FlushLogsToFile(string file, bool clearStorage)
     {
       // The buffer is written and cleared under the lock, so no message added meanwhile is lost.
       lock (_sync)
@@ -144,7 +144,7 @@ namespace WelneMex
           }
         }
         catch { }
-        if (clearStorge)
+        if (clearStorage)
           ClearBuffer();
       }
     }

@@ -203,7 +203,7 @@ namespace WelneMex
         {
             _printManager.CancelEmailQueue();
             _printManager.SaveQueueFile();
-            FileStorageLogHandler.HandlerInLoger?.SaveLogsToFile();
+            FileStorageLogHandler.HandlerInLogger?.SaveLogsToFile();
         }
 
         public void UpdateDone()

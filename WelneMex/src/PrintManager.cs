@@ -303,7 +303,7 @@ namespace WelneMex
 		/// Text extraction can break the "{allowprint}" tag with a stray space, so every variant
 		/// with a single space at each position is also accepted.
 		/// </summary>
-		string[] _allowPrintGliches = new string[] {
+		string[] _allowPrintGlitches = new string[] {
 "{allowprint }",
 "{allowprin t}",
 "{allowpri nt}",
@@ -418,7 +418,7 @@ namespace WelneMex
 					var allowPrint = pageText.Contains("{allowprint}");
 					if(!allowPrint)
                     {
-						foreach(var str in _allowPrintGliches)
+						foreach(var str in _allowPrintGlitches)
                         {
 							if(pageText.Contains(str))
                             {

@@ -14,7 +14,7 @@ namespace WelneMex.Controls
         /// Show comes first because a hidden form cannot be activated. Override to change how a
         /// later launch surfaces the window.
         /// </summary>
-        public virtual void ShowTheAss()
+        public virtual void ShowAndBringToFront()
         {
             this.Show();
             this.Activate();

@@ -34,10 +34,10 @@ namespace WelneMex.Controls
             }
 
             // Need to memcpy into an array
-            string[] da = new string[eventArgs.CommandLine.Count];
-            eventArgs.CommandLine.CopyTo(da, 0);
+            string[] args = new string[eventArgs.CommandLine.Count];
+            eventArgs.CommandLine.CopyTo(args, 0);
 
-            _mainForm.HandleArguments(da, true);
+            _mainForm.HandleArguments(args, true);
 
             PPApplicationContext.Me.MainForm = _mainForm;
 
@@ -60,18 +60,18 @@ namespace WelneMex.Controls
             {
                 eventArgs.BringToForeground = true;
 
-                string[] da = new string[eventArgs.CommandLine.Count];
+                string[] args = new string[eventArgs.CommandLine.Count];
 
-                // memcpu into an array
-                eventArgs.CommandLine.CopyTo(da, 0);
+                // memcpy into an array
+                eventArgs.CommandLine.CopyTo(args, 0);
 
                 // The window is surfaced before the arguments are handled, so any UI they open
                 // appears in front.
                 if (BringSubsequentInstancesToFront)
                 {
-                    _mainForm.ShowTheAss();
+                    _mainForm.ShowAndBringToFront();
                 }
-                _mainForm.HandleArguments(da, false);
+                _mainForm.HandleArguments(args, false);
             }
         }
 

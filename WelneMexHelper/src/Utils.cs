@@ -139,22 +139,22 @@ namespace WelneMex.Helper
                 string appPath = string.Empty;
                 try
                 {
-                    string userName = string.Empty;
+                    string dirName = string.Empty;
                     if (IsRunningAsSystem)
                     {
                         // Under SYSTEM the per-user folder sits under the machine-wide folder, at
                         // SLSYS\<user>\, because SYSTEM's own LocalApplicationData is not the
                         // signed-in user's. Otherwise the path becomes <LocalAppData>\WelneMex\.
                         appPath = GlobalAppDataDir + "SLSYS\\";
-                        userName = CurrentUserName;
+                        dirName = CurrentUserName;
                     }
                     else
                     {
                         appPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-                        userName = "\\WelneMex";
+                        dirName = "\\WelneMex";
                     }
 
-                    appPath = CreateDir(appPath, userName);
+                    appPath = CreateDir(appPath, dirName);
                 }
                 catch (Exception ex)
                 {

@@ -244,7 +244,7 @@ namespace WelneMex.Log
         {
             // Returned when there is no frame or no file info, such as with no symbol files
             // present.
-            string strHash = " ";
+            string fileAndLine = " ";
             try
             {
                 var st = new StackTrace(true);
@@ -264,12 +264,12 @@ namespace WelneMex.Log
                         string lastPart = tokens[tokens.Length - 1];
 
                         // Just return last part of file path (now containing file name and extension, eg, RobotInspect.cs)
-                        strHash = " FILE{" + lastPart + "} -- LINE{" + stackFrame.GetFileLineNumber() + "} ";
+                        fileAndLine = " FILE{" + lastPart + "} -- LINE{" + stackFrame.GetFileLineNumber() + "} ";
                     }
                 }
             }
             catch { }
-            return strHash;
+            return fileAndLine;
         }
     }
 

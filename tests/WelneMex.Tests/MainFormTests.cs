@@ -95,7 +95,7 @@ namespace WelneMex.Tests
 
         internal static string[] Messages(MainForm form) => form.Controls.OfType<ListBox>().Single().Items.Cast<string>().ToArray();
 
-        internal static string Log => string.Join("\n", FileStorageLogHandler.HandlerInLoger.Messages);
+        internal static string Log => string.Join("\n", FileStorageLogHandler.HandlerInLogger.Messages);
 
         internal static void Stop(MainForm form)
         {
