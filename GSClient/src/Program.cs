@@ -15,10 +15,10 @@ namespace GSClient
             {
                 Logger.Me.Init(Utils.FindUniqueLogFileName("GsClient"));
 
-                // The joined arguments are split on the literal marker "skrnlwrtr", not on spaces,
+                // The joined arguments are split on the marker Utils.ArgsSeparator, not on spaces,
                 // so paths containing spaces survive. For example, "1skrnlwrtrC:\a
                 // b.docskrnlwrtrC:\out.pdf" gives three fields.
-                string[] qArgs = string.Join(" ", arguments).Split(new string[] { "skrnlwrtr" }, StringSplitOptions.None);
+                string[] qArgs = string.Join(" ", arguments).Split(new string[] { Utils.ArgsSeparator }, StringSplitOptions.None);
                 Logger.Me.Info($"Got args - Length {qArgs.Length} : {string.Join(" | ", qArgs)}");
                 if (2 <= qArgs.Length)
                 {

@@ -28,7 +28,7 @@ namespace PSGenerator {
                 }
             }
 
-            if (args.Length > 1 && args[1].ToLower() == "-genps") {
+            if (args.Length > 1 && args[1].ToLower() == Utils.TaskArg) {
                 String lad = Utils.LocalAppDataDir;
                 String newPrefix = String.Empty;
                 try {
@@ -80,7 +80,7 @@ namespace PSGenerator {
                 // The main application is started only if the whole job was copied without an
                 // exception.
                 if (ok) {
-                    Utils.LaunchProgram(Utils.AppDir + "WelneMex.exe", "-genps", true, true);
+                    Utils.LaunchProgram(Utils.AppDir + "WelneMex.exe", Utils.TaskArg, true, true);
                 }
             } else {
                 Console.WriteLine("I have nothing to do!");

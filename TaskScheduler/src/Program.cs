@@ -39,11 +39,11 @@ namespace TaskScheduler
                         Logger.Me.Info("Initializing Global App Data Path: " + Utils.GlobalAppDataDir);
                     }
 
-                    AddTask(ts, "FireWelneMex", true);
+                    AddTask(ts, Utils.TaskNameLaunchPP, true);
                 }
                 else if (args[1].ToLower() == "--remove")
                 {
-                    RemoveTask(ts, "FireWelneMex");
+                    RemoveTask(ts, Utils.TaskNameLaunchPP);
                 }
             }
             catch(Exception ex)
@@ -66,7 +66,7 @@ namespace TaskScheduler
 
             // The action path is built from this helper's own folder, so WelneMex.exe must sit
             // beside it.
-            td.Actions.Add(new ExecAction(appPath, "-genps", null));
+            td.Actions.Add(new ExecAction(appPath, Utils.TaskArg, null));
             
             if (asSystem)
             {

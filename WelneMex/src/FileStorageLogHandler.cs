@@ -151,7 +151,7 @@ namespace WelneMex
 
     public void SaveLogsToFile()
     {
-      FlushLogsToFile(Utils.FindUniqueLogFileName("WelneMexLog-"),true);
+      FlushLogsToFile(Utils.FindUniqueLogFileName(Utils.GuiLogFilePrefix),true);
     }
 
     /// <summary>

@@ -253,8 +253,8 @@ namespace WelneMex
 				{
 					// The client receives the numeric command value followed by each argument, all
 					// joined with the same separator token.
-					string cmd = (int)command + "skrnlwrtr"
-						+ string.Join("skrnlwrtr", args);
+					string cmd = (int)command + Utils.ArgsSeparator
+						+ string.Join(Utils.ArgsSeparator, args);
 					// Mono reads a backslash in the arguments as an escape: hand on this system's paths.
 					cmd = cmd.Replace('\\', Path.DirectorySeparatorChar);
 					var info = new ProcessStartInfo(gsClient, cmd);

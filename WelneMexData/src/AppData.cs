@@ -181,7 +181,7 @@ namespace WelneMex.Data
                 EmailServiceOption option = null;
                 // With the relay service the entry is keyed by its fixed host name, otherwise by
                 // SmtpHost. Null when no entry exists.
-                EmailServerData.EmailServiceOptions.TryGetValue(UseSendGridApi ? "smtp.sendgrid.net" : SmtpHost ?? "", out option);
+                EmailServerData.EmailServiceOptions.TryGetValue(UseSendGridApi ? AppFactoryInfoManager.SG_SMTP_SERVER : SmtpHost ?? "", out option);
                 return option;
             }
         }
