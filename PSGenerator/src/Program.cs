@@ -37,8 +37,7 @@ namespace PSGenerator {
                     Logger.Me.Info("Current Logon user " + currentLogonUser);
                     String userProfilePath = LogonUserInfo.GetLocalAppDataForUser(currentLogonUser);
                     if (!String.IsNullOrEmpty(userProfilePath)) {
-                        lad = userProfilePath;
-                        lad = Utils.CreateDir(lad, "\\WelneMex");
+                        lad = Utils.CreateDir(userProfilePath, "\\WelneMex");
                     }
 
                     Logger.Me.Info("Logon user Local AppData: " + lad);

@@ -64,8 +64,7 @@ namespace WelneMex
         }
         // The cast to int limits the delay to about 24.8 days; longer durations overflow, and the
         // timer setup then throws and is skipped.
-        int nextR = (int)now.Subtract(DateTime.Now).TotalMilliseconds;
-        int nextDelay = nextR;
+        int nextDelay = (int)now.Subtract(DateTime.Now).TotalMilliseconds;
 
         // The period equals the first delay, but UpdateClearTimer resets both after every clear.
         _timerLogClear = new Timer(OnLogClearTimerElapsed,
@@ -85,8 +84,7 @@ namespace WelneMex
         AppDataManager.Me.Save();
         DateTime now = new DateTime(AppDataManager.Me.Data.LogClearedTime.Ticks);
         now = now.AddDays(AppDataManager.Me.Data.AutoLogClearDurationDays);
-        int nextR = (int)now.Subtract(DateTime.Now).TotalMilliseconds;
-        int nextDelay = nextR;
+        int nextDelay = (int)now.Subtract(DateTime.Now).TotalMilliseconds;
         _timerLogClear.Change(nextDelay,
                         nextDelay);
 

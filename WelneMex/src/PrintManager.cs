@@ -1161,9 +1161,9 @@ namespace WelneMex
 			{
 				// Preset so that an exception in the print call still leaves an error text as the
 				// result.
-				e.Result = ("Error in PrintFileToPrinter");
+				e.Result = "Error in PrintFileToPrinter";
 				var args = (List<string>)e.Argument;
-				e.Result = (Ghostscript.PrintToPrinter(args[0], args[1]));
+				e.Result = Ghostscript.PrintToPrinter(args[0], args[1]);
 			}
 			catch { }
 		}

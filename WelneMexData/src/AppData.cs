@@ -58,7 +58,7 @@ namespace WelneMex.Data
                     BinaryFormatter formatter = new BinaryFormatter();
                     formatter.Serialize(ms, this);
                     ms.Position = 0;
-                    appDataCopy = (formatter.Deserialize(ms)) as AppData;
+                    appDataCopy = formatter.Deserialize(ms) as AppData;
                 }
             }
             catch

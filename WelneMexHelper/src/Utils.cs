@@ -198,16 +198,12 @@ namespace WelneMex.Helper
 
         private static string CreateLocalDir(string dirname)
         {
-            string dir = string.Empty;
-            dir = CreateDir(LocalAppDataDir, dirname);
-            return dir;
+            return CreateDir(LocalAppDataDir, dirname);
         }
 
         private static string CreateGlobalDir(string dirname)
         {
-            string dir = string.Empty;
-            dir = CreateDir(GlobalAppDataDir, dirname);
-            return dir;
+            return CreateDir(GlobalAppDataDir, dirname);
         }
 
 
@@ -341,8 +337,7 @@ namespace WelneMex.Helper
                     filename = inDir + prefix + iter.ToString() + ext;
                     if (!File.Exists(filename))
                     {
-                        filename = onlyFilename ? (prefix + iter.ToString() + ext) : filename;
-                        return filename;
+                        return onlyFilename ? (prefix + iter.ToString() + ext) : filename;
                     }
                     iter++;
                 } while (true);
