@@ -266,7 +266,7 @@ namespace WelneMex
 					info.WindowStyle = ProcessWindowStyle.Hidden;
 
 					_currentGsCommand = command;
-					var process = Process.Start(info);
+					using var process = Process.Start(info);
 					_currentGSProcess = process;
 
 					process.OutputDataReceived += OnGsClientOutputDataReceived;
@@ -279,9 +279,7 @@ namespace WelneMex
 
 					_currentGSProcess = null;
 
-					var exitCode = process.ExitCode;
-					process.Dispose();
-					return (exitCode == 0);
+					return (process.ExitCode == 0);
 				}
 			}
 			catch { }
