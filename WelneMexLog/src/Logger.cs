@@ -27,12 +27,6 @@ namespace WelneMex.Log
         {
             get
             {
-                // The instance is made with the class, so two threads that come first at the
-                // same moment share it.
-                if (_logger == null)
-                {
-                    _logger = new Logger();
-                }
                 return _logger;
             }
         }
